@@ -30,15 +30,17 @@ sealed class DownloadService(HttpClient httpClient)
         if (string.IsNullOrWhiteSpace(sha256))
             return;
 
-        string actual;
-        using (var stream = File.OpenRead(path))
-        using (var hash = SHA256.Create())
-            actual = BitConverter.ToString(hash.ComputeHash(stream)).Replace("-", "");
+        string actual = await Task.Run(() =>
+        {
+            using var stream = File.OpenRead(path);
+            using var hash = SHA256.Create();
+            return BitConverter.ToString(hash.ComputeHash(stream)).Replace("-", "");
+        }, cancellationToken);
 
         if (!string.Equals(actual, sha256!.Trim(), StringComparison.OrdinalIgnoreCase))
         {
             File.Delete(path);
-            throw new InvalidDataException($"Checksum mismatch: {Path.GetFileName(path)} has SHA-256 {actual}, expected {sha256}. The download was deleted.");
+            throw new InvalidDataException($"Checksum mismatch: the SHA-256 of {Path.GetFileName(path)} is not the expected one. The download was deleted.");
         }
     }
 }

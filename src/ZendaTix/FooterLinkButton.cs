@@ -18,7 +18,7 @@ sealed class FooterLinkButton : Button
     {
         FlatStyle = FlatStyle.Flat;
         FlatAppearance.BorderSize = 0;
-        Font = new Font("Segoe UI", 9f);
+        Font = new Font("Segoe UI", 8.5f);
         ForeColor = Color.FromArgb(156, 172, 193);
         Cursor = Cursors.Hand;
     }
@@ -46,7 +46,7 @@ sealed class FooterLinkButton : Button
         using (var background = new SolidBrush(_hovered ? Color.FromArgb(44, 55, 78) : Color.FromArgb(26, 32, 46)))
             g.FillRectangle(background, ClientRectangle);
 
-        var icon = new RectangleF(10, (Height - 16) / 2f, 16, 16);
+        var icon = new RectangleF(9, (Height - 16) / 2f, 16, 16);
         using var pen = new Pen(Color.FromArgb(137, 223, 255), 1.6f);
         switch (IconKind)
         {
@@ -80,6 +80,6 @@ sealed class FooterLinkButton : Button
                 break;
         }
 
-        TextRenderer.DrawText(g, Text, Font, new Rectangle(28, 0, Width - 28, Height), _hovered ? Color.White : ForeColor, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
+        TextRenderer.DrawText(g, Text, Font, new Rectangle(32, 0, Width - 32, Height), _hovered ? Color.White : ForeColor, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
     }
 }
