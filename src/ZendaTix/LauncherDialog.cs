@@ -34,11 +34,10 @@ abstract class LauncherDialog : Form
         return button;
     }
 
-    protected Button AddCancelButton(Point location)
+    protected void AddCancelButton(Point location)
     {
         Button cancel = AddButton("Cancel", location, primary: false);
         cancel.DialogResult = DialogResult.Cancel;
         CancelButton = cancel;
-        return cancel;
     }
 }
