@@ -10,10 +10,13 @@ sealed class InstallService
         using ZipArchive archive = ZipFile.OpenRead(packagePath);
         long total = archive.Entries.Sum(entry => entry.Length);
         long done = 0;
+        string gameDirectory = Path.GetFullPath(layout.GameDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         foreach (ZipArchiveEntry entry in archive.Entries)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            string target = Path.Combine(layout.GameDirectory, entry.FullName);
+            string target = Path.GetFullPath(Path.Combine(gameDirectory, entry.FullName));
+            if (!target.StartsWith(gameDirectory, StringComparison.Ordinal))
+                throw new InvalidDataException($"The package entry {entry.FullName} lies outside the game folder.");
             if (entry.Name.Length == 0)
             {
                 Directory.CreateDirectory(target);

@@ -74,6 +74,19 @@ public class UpdateRuleTests
     }
 
     [Fact]
+    public async Task InstallRefusesAnEntryOutsideTheGameFolder()
+    {
+        InstallLayout layout = NewLayout();
+        string package = Path.Combine(layout.RootDirectory, "package.zip");
+        Directory.CreateDirectory(layout.RootDirectory);
+        using (ZipArchive archive = ZipFile.Open(package, ZipArchiveMode.Create))
+            archive.CreateEntry("../escaped.txt").Open().Dispose();
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => new InstallService().InstallAsync(package, layout, new Progress<ProgressInfo>(), CancellationToken.None));
+        Assert.False(File.Exists(Path.Combine(layout.RootDirectory, "escaped.txt")));
+    }
+
+    [Fact]
     public void LaunchingAMissingGameSaysSo()
     {
         var error = Assert.Throws<FileNotFoundException>(() => GameLauncher.Launch(NewLayout(), LaunchMode.Normal));
