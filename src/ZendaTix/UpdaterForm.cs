@@ -301,7 +301,7 @@ sealed class UpdaterForm : Form
             _ = PreloadNewsImagesAsync();
             _slideshowTimer.Start();
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (_shutdown.IsCancellationRequested)
         {
         }
         catch
@@ -491,7 +491,7 @@ sealed class UpdaterForm : Form
             CreateShortcuts();
             SetReady($"Updated to version {latest.VersionNumber}. Ready to launch.");
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (_shutdown.IsCancellationRequested)
         {
             _canLaunch = false;
         }

@@ -1,4 +1,7 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
 using System.Reflection;
 using Xunit;
 
@@ -50,13 +53,38 @@ public class LauncherJobTests
              {"title": "Community Cup", "type": "Event", "enabled": true}]
             """);
         using var form = new UpdaterForm();
-        var loading = (Task)typeof(UpdaterForm).GetMethod("LoadNewsAsync", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, null);
-        var clock = Stopwatch.StartNew();
-        while (!loading.IsCompleted && clock.Elapsed < TimeSpan.FromSeconds(30))
-            Application.DoEvents();
+        Run(form, "LoadNewsAsync");
 
-        HeroSlideshowControl hero = form.Controls.OfType<HeroSlideshowControl>().Single();
+        HeroSlideshowControl hero = Field<HeroSlideshowControl>(form, "_hero");
         Assert.Equal(("Season of Embers", "News", "The valleys open."), (hero.NewsTitle, hero.NewsMeta, hero.NewsDescription));
+    }
+
+    [Fact]
+    public void UpdateServiceThatNeverAnswersShowsUpdateFailedAndNewsUnavailable()
+    {
+        // A service that accepts the connection and never answers, so the requests end on the client's timeout.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        Environment.SetEnvironmentVariable("ZENDATIX_UPDATE_URL", $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/");
+        InstallLayout layout = UpdateRuleTests.NewLayout();
+        Directory.CreateDirectory(layout.GameDirectory);
+        File.WriteAllText(Path.Combine(layout.GameDirectory, GameLauncher.GameExecutableName), "");
+        try
+        {
+            using var form = new UpdaterForm();
+            typeof(UpdaterForm).GetField("_layout", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, layout);
+            Field<HttpClient>(form, "_httpClient").Timeout = TimeSpan.FromSeconds(1);
+            Run(form, "LoadNewsAsync");
+            Run(form, "RunUpdaterAsync");
+
+            Button primary = Field<Button>(form, "_primaryButton");
+            Assert.Equal(("Update failed", "Launch anyway", true), (Field<Label>(form, "_statusLabel").Text, primary.Text, primary.Enabled));
+            Assert.Equal("News unavailable", Field<HeroSlideshowControl>(form, "_hero").NewsTitle);
+        }
+        finally
+        {
+            silent.Stop();
+        }
     }
 
     [Fact]
@@ -96,6 +124,18 @@ public class LauncherJobTests
         Find<CheckBox>(settings).Checked = true;
         Find<Button>(settings, button => button.Text == buttonText).PerformClick();
     }
+
+    // Runs one of the form's private async steps, pumping its messages as the form's own loop would.
+    private static void Run(UpdaterForm form, string method)
+    {
+        var step = (Task)typeof(UpdaterForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, null);
+        var clock = Stopwatch.StartNew();
+        while (!step.IsCompleted && clock.Elapsed < TimeSpan.FromSeconds(30))
+            Application.DoEvents();
+    }
+
+    private static T Field<T>(UpdaterForm form, string name) =>
+        (T)typeof(UpdaterForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form);
 
     private static T Find<T>(Control parent, Func<T, bool>? match = null) where T : Control =>
         parent.Controls.OfType<T>().First(control => match?.Invoke(control) ?? true);
