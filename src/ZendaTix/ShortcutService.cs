@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 namespace ZendaTix;
@@ -24,7 +23,7 @@ internal static class ShortcutService
 
     public static void CreateDefaultGameShortcut(InstallLayout layout)
     {
-        var gameExe = Path.Combine(layout.GameDirectory, "MellaRexGame.exe");
+        var gameExe = Path.Combine(layout.GameDirectory, GameLauncher.GameExecutableName);
 
         if (!File.Exists(gameExe))
         {
