@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Drawing.Drawing2D;
-using System.Text.Json;
 using System.Net.Http;
 
 namespace ZendaTix;
@@ -159,8 +158,8 @@ sealed class UpdaterForm : Form
         _titleLabel.Location = new Point(0, 614);
         content.Controls.Add(_titleLabel);
 
-        var sub = new Label { Text = "Launcher and update manager", ForeColor = Color.FromArgb(156, 172, 193), Font = new Font("Segoe UI", 10f), AutoSize = true, Location = new Point(4, 654) };
-        content.Controls.Add(sub);
+        var subtitleLabel = new Label { Text = "Launcher and update manager", ForeColor = Color.FromArgb(156, 172, 193), Font = new Font("Segoe UI", 10f), AutoSize = true, Location = new Point(4, 654) };
+        content.Controls.Add(subtitleLabel);
 
         _ring.Location = new Point(0, 690);
         _ring.Size = new Size(92, 92);
@@ -798,8 +797,7 @@ sealed class UpdaterForm : Form
         Directory.CreateDirectory(_layout.GameDirectory);
         Directory.CreateDirectory(_layout.LauncherDataDirectory);
         File.WriteAllText(_layout.GameVersionPath, $"{{\n  \"version_number\": \"{version}\"\n}}");
-        string cachePath = _layout.CachedVersionPath;
-        File.WriteAllText(cachePath, $"{{\n  \"version_number\": \"{version}\",\n  \"filename\": \"{latest.FileName ?? string.Empty}\",\n  \"download_url\": \"{latest.DownloadUrl}\",\n  \"updated_at\": \"{DateTimeOffset.UtcNow:O}\"\n}}");
+        File.WriteAllText(_layout.CachedVersionPath, $"{{\n  \"version_number\": \"{version}\",\n  \"filename\": \"{latest.FileName ?? string.Empty}\",\n  \"download_url\": \"{latest.DownloadUrl}\",\n  \"updated_at\": \"{DateTimeOffset.UtcNow:O}\"\n}}");
     }
 
     private static string Fallback(string? value, string fallback) => string.IsNullOrWhiteSpace(value) ? fallback : value;
