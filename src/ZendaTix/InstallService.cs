@@ -10,7 +10,7 @@ sealed class InstallService
         using ZipArchive archive = ZipFile.OpenRead(packagePath);
         long total = archive.Entries.Sum(entry => entry.Length);
         long done = 0;
-        string gameDirectory = Path.GetFullPath(layout.GameDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        string gameDirectory = layout.GameDirectory + Path.DirectorySeparatorChar;
         foreach (ZipArchiveEntry entry in archive.Entries)
         {
             cancellationToken.ThrowIfCancellationRequested();
